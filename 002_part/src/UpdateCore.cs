@@ -405,7 +405,7 @@ internal static class Brand
     }
 
     internal static System.Windows.Forms.Label Text(
-        string value, float size, System.Drawing.Color color, bool bold)
+        string value, float size, System.Drawing.Color color, bool bold = false)
     {
         return new System.Windows.Forms.Label
         {
@@ -418,7 +418,7 @@ internal static class Brand
         };
     }
 
-    internal static System.Windows.Forms.Button Action(string text, bool primary)
+    internal static System.Windows.Forms.Button Action(string text, bool primary = false)
     {
         System.Windows.Forms.Button button = new System.Windows.Forms.Button
         {
