@@ -244,7 +244,7 @@ internal sealed class Desktop : Form {
             // only travels over HTTPS on same-site requests.
             CoreWebView2Cookie device = core.CookieManager.CreateCookie(
                 "ksbeauty_windows_device", DeviceIdentity.Load(),
-                "beauty-demo.mellafen.com", "/");
+                Release.Host, "/");
             device.IsSecure = true;
             device.IsHttpOnly = true;
             device.SameSite = CoreWebView2CookieSameSiteKind.Strict;
