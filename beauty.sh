@@ -9,7 +9,8 @@ if [ -n "$missing" ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
-export LD_LIBRARY_PATH="$root/stubs/bin" MONO_PATH="$root/stubs/bin"
+# XDG_DESKTOP_DIR=" ": Mono reports a blank Desktop folder, which Setup.Shortcut skips (no COM here).
+export LD_LIBRARY_PATH="$root/stubs/bin" MONO_PATH="$root/stubs/bin" XDG_DESKTOP_DIR=" "
 case "${1:-}" in
 test)
     xvfb-run -a dotnet test "$root/tests/BeautyOS.Tests.csproj" -c Release ;;

@@ -6,13 +6,13 @@ internal static class BeautyTrust
     /// </summary>
     internal const string PublicKey =
         "<RSAKeyValue>" +
-        "<Modulus>vlhHBhjOXldgdV+on20fN+eH8p2vzadiwXhSvQmcaLVkgge5gzrYwh/" +
-        "HKxIC18WfEHbiZcRn6jS1KQN1AKsYbWFAmFSS33pzXWpMrRLwdBv2jusixB3VbaH6" +
-        "P3vzMzKluFrB2ZZwyiA+RL18hHWLLXaH0HijeM9WZvo6eIVg+w+1R36Npi13ACwB4" +
-        "8vs+ztrgLi6YfD0RV84InfmME/7QhX1uiLk/Pl6JQVmxo160CGQ7/kRqgD6Fp9syuC" +
-        "aUnKhwyv9a2oiIFOCn9zOLbAiq4r/jCMbeHM54b3C5v51K0O+waaTgx5Im6nlTzGCk" +
-        "vGZfc+FGIueNGet73DbjQQpC8Ogt8Gd4N/ydhoUIKud8NCp7ymCkrX+d1z8h5YUDqJ" +
-        "M4rx63yS9DOuO5ogSkiYeJ7/amN6mixpQjspxaNCX/8KBPtEBj0dL1phB/er6x83nG" +
-        "zEmqyAiPXLIoUaKe6JQ+41YtzKqQI84DM/JNbRPIoBRz2eazjvFJY+ag0sF/Llx</Modulus>" +
+        "<Modulus>oKhuGYm+fTrBCDRx1UtF5X94gwYTYsDhsxgG2ZHe9VKux9ZkTq5zdImCc" +
+        "tF6EFjT7anDkI8V3z+DkwohWKv/iKznN4HZAJ2YKijt0SO3UqlLYtm32d7uBp9I8e" +
+        "SUMHgQ6QKxWX14VNjGfxsJ41UnYXVpTGVwme+n5IqVo597QCRvV7p+5U3tQ37VTdG" +
+        "YyyNOpKpPyVJu4Pq1U2pEahK/uAhDuodH4dK+hJM3Q4iJIT086XTeI/VkqnuZbVQF" +
+        "mlrUEBG17CXtN2i3tHGYL+pGKhLSqGQfXTsVxC4pzI+n09akRxr80FbR55v7Baz6p" +
+        "DCi7outRRFgj+wq9o6YWxYHJJbddeERfo5jke/P8m3SmNZX6np6lNS2/ae1ESggvo" +
+        "M9r1SS5fTOWnydHIYDaKnfe7Cm3rU68J++qvLg3Sb+miaHNUj3z4ZpKkv79ulXJCk" +
+        "G++AnSIj4vUpmmxrCOEN9lkjllCLxSE6oDIR4DSkGL0wttE9QaL9LCOIUjCIkkLWL</Modulus>" +
         "<Exponent>AQAB</Exponent></RSAKeyValue>";
 }
