@@ -13,11 +13,12 @@ fi
 export LD_LIBRARY_PATH="$root/stubs/bin" MONO_PATH="$root/stubs/bin" XDG_DESKTOP_DIR=" "
 # Points beauty-demo.example (Release.Host) at this machine, trusts a development CA for Mono and
 # starts the origin stand-in (stubs/origin-server.py) unless it runs.
+# Each CA gets its own name: cert-sync drops a CA that replaces one of the same name from the BTLS store.
 certs="$root/stubs/certs"
 grep -q " beauty-demo.example" /etc/hosts || echo "127.0.0.1 beauty-demo.example" >> /etc/hosts
 if [ ! -f "$certs/server.crt" ]; then
     mkdir -p "$certs"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Beauty OS development CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Beauty OS development CA $(date +%s)" \
         -keyout "$certs/ca.key" -out "$certs/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=beauty-demo.example" \
         -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
