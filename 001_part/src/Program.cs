@@ -92,7 +92,7 @@ static class Setup
 
     internal static string InstallForUser()
     {
-        string version = Install(Release.Root);
+        string exe = Install(Release.Root);
         string launcher = Path.Combine(Release.Root, "BeautyOS-Launcher.exe");
         Release.CheckPath(launcher);
         string current = System.Reflection.Assembly.GetExecutingAssembly().Location;
@@ -128,7 +128,7 @@ static class Setup
             uninstall.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
             uninstall.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
         }
-        return version;
+        return exe;
     }
 
     static void CheckTree(string path)
