@@ -146,7 +146,7 @@ static class Setup
         // Size limits: manifest 8,192 bytes, signature 384 bytes, package 26,214,400 bytes.
         byte[] manifest = Resource("manifest", 8 * 1024);
         byte[] signature = Resource("signature", 384);
-        byte[] package = Resource("package", 25 * 1024 * 1024);
+        byte[] package = Resource("package", Release.MaxPackage);
         return Release.Apply(root, manifest, signature, package);
     }
 
