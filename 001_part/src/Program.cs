@@ -164,18 +164,18 @@ static class Setup
         // GetFolderPath returns an empty string when the folder does not exist. That location is
         // then skipped.
         if (string.IsNullOrWhiteSpace(directory)) return;
-        string path = System.IO.Path.Combine(directory, "MellaFen Beauty OS.lnk");
+        string path = Path.Combine(directory, "MellaFen Beauty OS.lnk");
         Release.CheckPath(path);
         // Late-bound COM through dynamic, which is why Microsoft.CSharp.RuntimeBinder is
         // referenced. Throws if WScript.Shell is not registered.
         Type type = Type.GetTypeFromProgID("WScript.Shell", true);
-        object shell = Activator.CreateInstance(type);
-        object shortcut = ((dynamic)shell).CreateShortcut(path);
-        ((dynamic)shortcut).TargetPath = launcher;
-        ((dynamic)shortcut).Arguments = "--launch";
-        ((dynamic)shortcut).WorkingDirectory = Release.Root;
-        ((dynamic)shortcut).Description = "MellaFen Beauty OS";
-        ((dynamic)shortcut).IconLocation = launcher + ",0";
-        ((dynamic)shortcut).Save();
+        dynamic shell = Activator.CreateInstance(type);
+        dynamic shortcut = shell.CreateShortcut(path);
+        shortcut.TargetPath = launcher;
+        shortcut.Arguments = "--launch";
+        shortcut.WorkingDirectory = Release.Root;
+        shortcut.Description = "MellaFen Beauty OS";
+        shortcut.IconLocation = launcher + ",0";
+        shortcut.Save();
     }
 }
