@@ -181,7 +181,7 @@ internal static class Release
         using (FileStream file = File.OpenRead(pointer))
         {
             string value = Encoding.ASCII.GetString(Read(file, 40)).Trim();
-            Version ignored = ParseVersion(value);
+            ParseVersion(value);
             return value;
         }
     }
