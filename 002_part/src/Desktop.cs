@@ -166,8 +166,7 @@ internal sealed class Desktop : Form {
             // JSON.stringify returns a string, and ExecuteScriptAsync JSON-encodes it again, so
             // the result is decoded twice.
             string contents = new JavaScriptSerializer().Deserialize<string>(json);
-            var js = new JavaScriptSerializer();
-            var size = js.Deserialize<System.Collections.Generic.Dictionary<string,double>>(contents);
+            var size = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,double>>(contents);
             // innerWidth and innerHeight are in zoomed CSS pixels. Multiplying by ZoomFactor gives
             // the real view size.
             double width = size["w"] * view.ZoomFactor, height = size["h"] * view.ZoomFactor;
