@@ -65,8 +65,7 @@ internal sealed class UpdateWindow : Form {
     // The release is cleared first so that a failed check leaves install disabled.
     release = null; published.Text = "—"; status.Text = "İmzalı Beauty OS yayın kanalı denetleniyor…"; SetBusy(true);
     try {
-      var m = await Task.Run<Release.Manifest>(FetchManifest);
-      release = m; published.Text = release.version;
+      release = await Task.Run<Release.Manifest>(FetchManifest); published.Text = release.version;
       status.Text = Release.ParseVersion(release.version) > Release.ParseVersion(version)
         ? "Yeni sürüm hazır. Yükleme tamamlanınca Beauty OS yeniden açılır."
         : "En güncel yayımlanmış sürüm kurulu.";
